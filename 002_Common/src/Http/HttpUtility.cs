@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Text;
+
+namespace Common.Http
+{
+    /// <summary>
+    /// Its name clashes with System.Web.HttpUtility, hence the full qualification below.
+    /// </summary>
+    public class HttpUtility
+    {
+        public static string UrlEncode(string url)
+        {
+            StringBuilder builder = new StringBuilder();
+            foreach (char _char in url)
+            {
+                // Encodes one character at a time. A space becomes "+", which has length 1, so the
+                // raw space is kept.
+                string sEncode = System.Web.HttpUtility.UrlEncode(_char.ToString(), Encoding.UTF8);
+                // 将不符合ASCII的信息进行UrlEncode转换
+                if (sEncode.Length > 1)
+                {
+                    // Uppercases escapes, for example "é" gives "%C3%A9" rather than "%c3%a9".
+                    builder.Append(sEncode.ToUpper());
+                }
+                else
+                {
+                    builder.Append(_char);
+                }
+            }
+            return builder.ToString();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Common.Model
+{
+    /// <summary>
+    /// mac is colon-separated uppercase hex. ip is null for adapters without IPv4.
+    /// </summary>
+    public class AdapterInfo
+    {
+        public string mac;
+        public string ip;
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Windows.Forms;
+
+namespace Common
+{
+    /// <summary>
+    /// Manage path operations.
+    /// </summary>
+    public class PathManager
+    {
+        /// <summary>
+        /// Get current user path.
+        /// </summary>
+        public static string GetCurrentUserPath()
+        {
+            return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        }
+
+
+        /// <summary>
+        /// Get app.exe path.
+        /// </summary>
+        public static string GetCurrentPath()
+        {
+            string path = Application.ExecutablePath;
+            // Cuts at the last backslash, so "C:\agent\app.exe" gives "C:\agent" with no trailing
+            // separator.
+            int index = path.LastIndexOf("\\");
+
+            path = path.Substring(0, index);
+            return path;
+        }
+
+        /// <summary>
+        /// Get Windows OS path.
+        /// </summary>
+        public static string GetSystemPath()
+        {
+            // Returns the Program Files folder, not the Windows directory, whatever the method
+            // name says.
+            return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        }
+    }
+}
