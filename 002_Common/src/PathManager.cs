@@ -23,9 +23,9 @@ namespace Common
         public static string GetCurrentPath()
         {
             string path = Application.ExecutablePath;
-            // Cuts at the last backslash, so "C:\agent\app.exe" gives "C:\agent" with no trailing
-            // separator.
-            int index = path.LastIndexOf("\\");
+            // Cuts at the last directory separator, so "C:\agent\app.exe" gives "C:\agent" with no
+            // trailing separator.
+            int index = path.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 
             path = path.Substring(0, index);
             return path;

@@ -1289,7 +1289,7 @@ namespace windows_migration_center_agent
         {
             Boolean ret = false;
             InitDiskResult result = m_diskManager.InitDiskLayout();
-            if (result == InitDiskResult.SUCCESS)
+            if (result == InitDiskResult.RESULT_SUCCESS)
             {
                 if (m_diskManager.diskList.Count > 0 && m_diskManager.volumeList.Count > 0)
                 {
@@ -1301,16 +1301,16 @@ namespace windows_migration_center_agent
                     m_syncContext.Post(m_setTextLogFunc, "收集源端信息失败！");
                 }
             }
-            else if (result == InitDiskResult.FAILED)
+            else if (result == InitDiskResult.RESULT_FAIL)
             {
                 LogHelper.ErrorInfo("Failed to init disk layout.");
                 m_syncContext.Post(m_setTextLogFunc, "收集源端信息失败！");
             }
-            else if (result == InitDiskResult.SYS_DISK_MBR_DYNAMIC)
+            else if (result == InitDiskResult.RESULT_SYSTEM_DISK_DYNAMIC)
             {
                 m_syncContext.Post(m_setTextLogFunc, "系统盘为动态盘，暂不支持迁移，请使用镜像导入的方式进行迁移。");
             }
-            else if (result == InitDiskResult.OS_VERSION_32)
+            else if (result == InitDiskResult.RESULT_X86)
             {
                 m_syncContext.Post(m_setTextLogFunc, "此系统为32位操作系统，暂不支持迁移，请使用镜像导入的方式进行迁移。");
             }

@@ -5,13 +5,13 @@ namespace Common.State
     /// </summary>
     public enum SyncStep
     {
-        PREPARING = 0,
-        MOUNTING = 1,
-        SYNCING = 2,
-        BOOTING = 3,
+        PREPARE = 0,
+        MOUNT = 1,
+        SYNC = 2,
+        BOOT = 3,
         MODIFYING = 4,
         UMOUNTING = 5,
-        FINISH = 6,
+        OK = 6,
     }
 
     /// <summary>
@@ -21,7 +21,7 @@ namespace Common.State
     {
         UNDISPOSED = 0,
         RUNNING = 1,
-        HALT = 2,
+        ERR = 2,
         COMPLETED = 3,
         FAILED = 4,
     }
@@ -37,9 +37,11 @@ namespace Common.State
         /// </summary>
         UNDISPOSED = 0,
         RUNNING = 1,
-        STOPPED = 2,
-        COMPLETED = 3,
-        FAILED = 4,
+        Stopped = 2,
+        SUCCESS = 3,
+        RETRY = 4,
         ERROR = 5,
+        PAUSE = 6,
+        WAIT = 7,
     }
 }

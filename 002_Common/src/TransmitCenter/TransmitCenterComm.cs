@@ -9,21 +9,21 @@ namespace Common.TransmitCenter
     /// </summary>
     public enum TransmitCommand : byte
     {
-        CMD_DATA = 0,
+        DataCopy = 0,
         CMD_COMMAND = 1
     }
     public enum TransmitSubCommand : byte
     {
-        SUB_CMD_SUCCESS = 0,
+        None = 0,
         SUB_CMD_FAIL = 1,
 
-        SUB_CMD_INITIALIZE_DISK = 2,
-        SUB_CMD_CREATE_PARTITION = 3,
-        SUB_CMD_OPEN_VOLUME = 4,
-        SUB_CMD_WRITE_VOLUME = 5,
-        SUB_CMD_CLOSE_VOLUME = 6,
-        SUB_CMD_REPAIR_BCD = 7,
-        SUB_CMD_INSTALL_VIRTIO_DRIVER = 8,
+        INIT_DEST_DISK = 2,
+        CREATE_DEST_PARTITION = 3,
+        VolumeBegin = 4,
+        VolumeData = 5,
+        VolumeEnd = 6,
+        BOOT_REPAIR = 7,
+        SYSTEM_CONFIG = 8,
     }
 
     /// <summary>

@@ -88,9 +88,9 @@ namespace windows_migration_center_agent.TransferLayer
                             }
                             else
                             {
-                                // The shadow is kept when the task was cancelled or the log is at
+                                // The shadow is kept when the task was paused or the log is at
                                 // debug level; a stopped task still deletes it.
-                                if (m_stateManager.TaskCurrentStatus != Common.State.TaskStatus.Cancelled
+                                if (m_stateManager.TaskCurrentStatus != Common.State.TaskStatus.PAUSE
                                    && !LogHelper.IsDebugLevel())
                                 {
                                     //Delete the shadow of volume only in the case of Migrate task is in progress or not debug mode(debug mode means current transfer is mock for pin or bitmap collect)
@@ -156,7 +156,7 @@ namespace windows_migration_center_agent.TransferLayer
             {
                  // Cancel and stop are only checked between chunks; a chunk already being sent
                  // finishes first.
-                 if (m_stateManager.TaskCurrentStatus == Common.State.TaskStatus.Cancelled
+                 if (m_stateManager.TaskCurrentStatus == Common.State.TaskStatus.PAUSE
                      || m_stateManager.TaskCurrentStatus == Common.State.TaskStatus.Stopped)
                  {
                      break;
