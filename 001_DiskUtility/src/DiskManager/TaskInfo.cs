@@ -254,7 +254,10 @@ namespace DiskUtility.DiskManager
                 LogHelper.ErrorInfo(string.Format("do not support the file system : {0}", m_fileSystemName));
                 return false;
             }
-            String commandLine = string.Format("create shadow /For={0}", m_volumePathName);
+            // The path is quoted with its closing backslash doubled: Windows still reads it as
+            // \\?\Volume{…}\, and Mono, which splits arguments by shell rules, no longer fails
+            // on the lone closing backslash.
+            String commandLine = string.Format("create shadow /For=\"{0}\\\"", m_volumePathName);
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo();
             start.FileName = "vssadmin";
             start.Arguments = commandLine;
