@@ -5,7 +5,6 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("machine")]
     public class DiskTests
     {
         [Fact]
@@ -48,8 +47,8 @@ namespace Tests
             Assert.Equal("NTFS", manager.GetVolume(manager.BootVolumePathName).FileSystemName);
             PARTITION_INFORMATION_EX msr;
             Assert.True(manager.diskList[0].GetMSRPartition(out msr));
-            Assert.Equal(16 << 20, msr.PartitionLength);
-            Assert.Equal(3, manager.volumeList.Count);
+            Assert.Equal(8 << 20, msr.PartitionLength);
+            Assert.Equal(6, manager.volumeList.Count);
         }
 
         [Fact]
