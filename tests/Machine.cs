@@ -22,10 +22,16 @@ namespace Tests
             return dir;
         }
 
-        public static string Make(string style, int diskMiB = 96)
+        public static string Make(string style)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "agent-test-" + style + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Process process = Process.Start(new ProcessStartInfo("bash", string.Format("{0}/stubs/make-machine.sh {1} {2} {3}", Root, dir, style, diskMiB)) { UseShellExecute = false });
+            // One machine at a time: the previous test's machine goes.
+            string root = Path.Combine(Path.GetTempPath(), "agent-test-machines");
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, true);
+            }
+            string dir = Path.Combine(root, style.Split(' ')[0] + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Process process = Process.Start(new ProcessStartInfo("bash", string.Format("{0}/stubs/make-machine.sh {1} {2}", Root, dir, style)) { UseShellExecute = false });
             process.WaitForExit();
             if (process.ExitCode != 0)
             {

@@ -137,6 +137,9 @@ namespace windows_migration_center_agent.CommunicationLayer
             }
 
             IntPtr pItem = Marshal.AllocHGlobal(Marshal.SizeOf(item));
+            // Zeroed first: Mono copies an ANSI char array only up to its first '\0', which would
+            // leave objId without an end.
+            Marshal.Copy(new byte[Marshal.SizeOf(item)], 0, pItem, Marshal.SizeOf(item));
             Marshal.StructureToPtr(item, pItem, false);
 
             bool ret = false;
