@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Cloud;
 using Common.State;
@@ -198,7 +199,16 @@ namespace Tests
                 string image = m_cloud.Transfer.Disks.Values.First(d => d.partitions.Contains(destination)).path;
                 byte[] boot = source.Read(0, 512);
                 long length = BitConverter.ToInt64(boot, 40) / boot[13] * boot[13] * 512;
-                Assert.Equal(source.Read(0, length), new ImageRange(image, destination.offset).Read(0, length));
+                // Compared by hash: xunit's element-wise compare of hundreds of MiB takes minutes.
+                Assert.Equal(Hash(source.Read(0, length)), Hash(new ImageRange(image, destination.offset).Read(0, length)));
+            }
+        }
+
+        private static string Hash(byte[] bytes)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return Convert.ToBase64String(md5.ComputeHash(bytes));
             }
         }
 
@@ -248,6 +258,44 @@ namespace Tests
             Assert.Equal(progress.OrderBy(p => p), progress);
             AssertVolumesCopied();
             Assert.Empty(Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("AGENT_MACHINE"), "shadows")));
+        }
+    
+        /// <summary>
+        /// Pauses the task once the copy of C:, which holds 320 MiB of data, is under way, and
+        /// waits until the copy has stopped.
+        /// </summary>
+        private void PauseDuringTheCopy()
+        {
+            Run("mbr", 512, 320);
+            Execute("create");
+            string systemVolume = Disks.BootVolumePathName;
+            Until(() => State.SourceVolume == systemVolume && State.PartitionOffset > 0);
+            Execute("pause");
+            Until(() => Text.Contains("迁移任务暂停！"));
+            long offset;
+            do
+            {
+                offset = State.PartitionOffset;
+                Thread.Sleep(1500);
+            }
+            while (offset != State.PartitionOffset);
+        }
+
+        [Fact]
+        public void StartResumesAPausedCopyWhereItStopped()
+        {
+            PauseDuringTheCopy();
+            StateInfo saved = StateInfo.ToObject(File.ReadAllText(Path.Combine(Common.PathManager.GetCurrentPath(), "state.json")));
+            Assert.Equal(TaskStatus.PAUSE, saved.TaskCurrentStatus);
+            Assert.Equal(Disks.BootVolumePathName, saved.SourceVolume);
+            Assert.InRange(saved.PartitionOffset, 1, 300L << 20);
+            Assert.NotEmpty(saved.VSSName);
+
+            Execute("start");
+            Until(() => m_button);
+            Assert.Equal(TaskStatus.SUCCESS, State.TaskCurrentStatus);
+            Assert.Single(m_cloud.Transfer.Log, l => l.StartsWith("INIT_DEST_DISK " + Task.disks[0].volume_id));
+            AssertVolumesCopied();
         }
     }
 }

@@ -376,11 +376,26 @@ static int ntfs_volume(handle_t *h, int64_t *clusters, uint32_t *bytesPerSector,
     return *bytesPerCluster ? 0 : -1;
 }
 
-static int cluster_used(handle_t *h, int64_t cluster, uint32_t size, uint8_t *buf)
+/* Sets bit i of bits (when given) for each cluster start + i of n that holds a non-zero byte;
+ * returns how many do. */
+static int64_t scan_clusters(handle_t *h, int64_t start, int64_t n, uint32_t size, uint8_t *bits)
 {
-    if (read_at(h->path, h->base + cluster * size, buf, size)) return 0;
-    for (uint32_t i = 0; i < size; i++) if (buf[i]) return 1;
-    return 0;
+    int fd = open(h->path, O_RDONLY);
+    int64_t used = 0, per = (1 << 20) / size ? (1 << 20) / size : 1;
+    uint8_t *buf = malloc(per * size);
+    for (int64_t i = 0; fd >= 0 && i < n; i += per) {
+        int64_t count = n - i < per ? n - i : per;
+        ssize_t got = pread(fd, buf, count * size, h->base + (start + i) * size);
+        for (int64_t c = 0; c < count; c++) {
+            int any = 0;
+            for (int64_t b = c * size; !any && b < (c + 1) * size && b < got; b++) any = buf[b] != 0;
+            if (any && bits) bits[(i + c) / 8] |= 1 << ((i + c) % 8);
+            used += any;
+        }
+    }
+    free(buf);
+    if (fd >= 0) close(fd);
+    return used;
 }
 
 BOOL DeviceIoControl(handle_t *h, uint32_t code, void *in, uint32_t inSize, void *outBuffer, uint32_t outSize, uint32_t *returned, void *overlapped)
@@ -441,10 +456,7 @@ BOOL DeviceIoControl(handle_t *h, uint32_t code, void *in, uint32_t inSize, void
     case 0x90064: { /* FSCTL_GET_NTFS_VOLUME_DATA */
         if (ntfs_volume(h, &clusters, &bps, &bpc, &sectors, &mft)) FAIL(E_INVALID_PARAMETER);
         if (outSize < 96) FAIL(E_INSUFFICIENT_BUFFER);
-        uint8_t *buf = malloc(bpc);
-        int64_t used = 0;
-        for (int64_t c = 0; c < clusters; c++) used += cluster_used(h, c, bpc, buf);
-        free(buf);
+        int64_t used = scan_clusters(h, 0, clusters, bpc, NULL);
         memset(out, 0, 96);
         put64(out + 8, sectors); put64(out + 16, clusters); put64(out + 24, clusters - used);
         put32(out + 40, bps); put32(out + 44, bpc); put32(out + 48, 1024);
@@ -461,10 +473,7 @@ BOOL DeviceIoControl(handle_t *h, uint32_t code, void *in, uint32_t inSize, void
         int64_t n = bits < room ? bits : room;
         put64(out, start); put64(out + 8, bits);
         memset(out + 16, 0, (n + 7) / 8);
-        uint8_t *buf = malloc(bpc);
-        for (int64_t i = 0; i < n; i++)
-            if (cluster_used(h, start + i, bpc, buf)) out[16 + i / 8] |= 1 << (i % 8);
-        free(buf);
+        scan_clusters(h, start, n, bpc, out + 16);
         *returned = 16 + (uint32_t)((n + 7) / 8);
         if (n < bits) FAIL(E_MORE_DATA);
         return 1;

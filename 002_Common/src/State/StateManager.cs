@@ -206,9 +206,13 @@ namespace Common.State
         /// </summary>
         private void Save()
         {
-            // The whole state is serialized and the file overwritten on each call.
-            string content = stateInfo.ToString();
-            FileManager.Write(stateFilePath, content);
+            // The whole state is serialized and the file overwritten on each call. The sync and
+            // heartbeat threads both save, so one at a time: the last write holds the last value.
+            lock (locker)
+            {
+                string content = stateInfo.ToString();
+                FileManager.Write(stateFilePath, content);
+            }
         }
     }
 }
