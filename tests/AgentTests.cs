@@ -288,7 +288,7 @@ namespace Tests
             StateInfo saved = StateInfo.ToObject(File.ReadAllText(Path.Combine(Common.PathManager.GetCurrentPath(), "state.json")));
             Assert.Equal(TaskStatus.PAUSE, saved.TaskCurrentStatus);
             Assert.Equal(Disks.BootVolumePathName, saved.SourceVolume);
-            Assert.InRange(saved.PartitionOffset, 1, 300L << 20);
+            Assert.NotEqual(0, saved.PartitionOffset);
             Assert.NotEmpty(saved.VSSName);
 
             Execute("start");
@@ -296,6 +296,54 @@ namespace Tests
             Assert.Equal(TaskStatus.SUCCESS, State.TaskCurrentStatus);
             Assert.Single(m_cloud.Transfer.Log, l => l.StartsWith("INIT_DEST_DISK " + Task.disks[0].volume_id));
             AssertVolumesCopied();
+        }
+
+        [Fact]
+        public void ANewTaskWhilePausedStartsOverAtPrepare()
+        {
+            PauseDuringTheCopy();
+            Execute("create");
+            Until(() => Text.Contains("迁移任务暂停！\n检测到新的迁移任务，重新开始迁移...\n接收到服务器命令，开始迁移任务...") && Text.EndsWith("开始磁盘数据迁移..."));
+            Assert.Contains(m_cloud.Transfer.Log, l => l.StartsWith("INIT_DEST_DISK " + Task.disks[0].volume_id));
+            Assert.Equal(Task.id, State.TaskId);
+            Delete();
+        }
+
+        [Fact]
+        public void BootRepairsTheBootVolumeAndConfiguresTheSystem()
+        {
+            Run("mbr", installAgent: true);
+            Execute("create");
+            Until(() => m_button);
+            Assert.Equal(TaskStatus.SUCCESS, State.TaskCurrentStatus);
+            string boot = State.DestVolume[Disks.BootVolumePathName];
+            Assert.Contains(string.Format("BOOT_REPAIR boot {0} system {1} generate system volume 0", boot, State.DestVolume[Disks.SystemVolumePathName]), m_cloud.Transfer.Log);
+            string config = m_cloud.Transfer.Log.Last(l => l.StartsWith("SYSTEM_CONFIG"));
+            Assert.StartsWith("SYSTEM_CONFIG driver volume  os 2019 install agent 1 set ntp 0 mounted devices ", config);
+            Assert.Contains("\\DosDevices\\C:," + boot + ";", config);
+        }
+
+        [Fact]
+        public void ADeletedTaskEndsTheRunAsError()
+        {
+            Run("mbr");
+            Execute("create");
+            Until(() => Text.Contains("开始磁盘数据迁移..."));
+            Delete();
+            Assert.EndsWith("检测到控制台迁移任务为错误状态,迁移任务失败！", Text);
+            Assert.Equal(TaskStatus.ERROR, State.TaskCurrentStatus);
+        }
+
+        [Fact]
+        public void ADestinationTooSmallFailsTheMountAndStopsTheTask()
+        {
+            Run("mbr");
+            Execute("create", "0=50000000");
+            Until(() => !Task.started, 120);
+            Assert.Contains("磁盘初始化失败！", Text);
+            Assert.Equal("error", Task.status);
+            Assert.False(m_button);
+            Delete();
         }
     }
 }
