@@ -35,18 +35,17 @@ namespace DiskUtility.DiskManager
         /// Sends one control code and returns the output buffer, grown while the call reports
         /// that it is too small; null on failure. The caller frees the buffer.
         /// </summary>
-        private static IntPtr Query(SafeFileHandle handle, IOControlCode code, IntPtr inBuffer, uint inSize, int outSize, out int error)
+        private static IntPtr Query(SafeFileHandle handle, IOControlCode code, int outSize)
         {
-            error = 0;
             while (true)
             {
                 IntPtr outBuffer = Marshal.AllocHGlobal(outSize);
                 uint returned;
-                if (Api.DeviceIoControl(handle, code, inBuffer, inSize, outBuffer, (uint)outSize, out returned, IntPtr.Zero))
+                if (Api.DeviceIoControl(handle, code, IntPtr.Zero, 0, outBuffer, (uint)outSize, out returned, IntPtr.Zero))
                 {
                     return outBuffer;
                 }
-                error = Marshal.GetLastWin32Error();
+                int error = Marshal.GetLastWin32Error();
                 if (error != ERROR_INSUFFICIENT_BUFFER || outSize > (64 << 20))
                 {
                     LogHelper.ErrorInfo(string.Format("DeviceIoControl {0} failed, error={1}", code, error));
@@ -58,12 +57,26 @@ namespace DiskUtility.DiskManager
             }
         }
 
+        /// <summary>
+        /// The output of one control code as a struct; all zero on failure.
+        /// </summary>
+        private static T QueryStruct<T>(SafeFileHandle handle, IOControlCode code, int outSize) where T : struct
+        {
+            IntPtr buffer = Query(handle, code, outSize);
+            if (buffer == IntPtr.Zero)
+            {
+                return new T();
+            }
+            T value = (T)Marshal.PtrToStructure(buffer, typeof(T));
+            Marshal.FreeHGlobal(buffer);
+            return value;
+        }
+
         public static VOLUME_DISK_EXTENTS GetVolumeDiskExtents(SafeFileHandle handle)
         {
             VOLUME_DISK_EXTENTS extents = new VOLUME_DISK_EXTENTS();
             extents.Extents = new List<DISK_EXTENT>();
-            int error;
-            IntPtr buffer = Query(handle, IOControlCode.IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS, IntPtr.Zero, 0, 32, out error);
+            IntPtr buffer = Query(handle, IOControlCode.IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS, 32);
             if (buffer == IntPtr.Zero)
             {
                 return extents;
@@ -109,15 +122,7 @@ namespace DiskUtility.DiskManager
 
         public static DISK_GEOMETRY_EX GetDiskGeometryEx(SafeFileHandle handle)
         {
-            DISK_GEOMETRY_EX geometry = new DISK_GEOMETRY_EX();
-            int error;
-            IntPtr buffer = Query(handle, IOControlCode.IOCTL_DISK_GET_DRIVE_GEOMETRY_EX, IntPtr.Zero, 0, 256, out error);
-            if (buffer != IntPtr.Zero)
-            {
-                geometry = (DISK_GEOMETRY_EX)Marshal.PtrToStructure(buffer, typeof(DISK_GEOMETRY_EX));
-                Marshal.FreeHGlobal(buffer);
-            }
-            return geometry;
+            return QueryStruct<DISK_GEOMETRY_EX>(handle, IOControlCode.IOCTL_DISK_GET_DRIVE_GEOMETRY_EX, 256);
         }
 
         /// <summary>
@@ -125,8 +130,7 @@ namespace DiskUtility.DiskManager
         /// </summary>
         public static int GetDeviceNumber(SafeFileHandle handle)
         {
-            int error;
-            IntPtr buffer = Query(handle, IOControlCode.IOCTL_STORAGE_GET_DEVICE_NUMBER, IntPtr.Zero, 0, 12, out error);
+            IntPtr buffer = Query(handle, IOControlCode.IOCTL_STORAGE_GET_DEVICE_NUMBER, 12);
             if (buffer == IntPtr.Zero)
             {
                 return -1;
@@ -142,8 +146,7 @@ namespace DiskUtility.DiskManager
         /// </summary>
         public static byte[] GetDriveLayout(SafeFileHandle handle)
         {
-            int error;
-            IntPtr buffer = Query(handle, IOControlCode.IOCTL_DISK_GET_DRIVE_LAYOUT_EX, IntPtr.Zero, 0, 48 + 144 * 16, out error);
+            IntPtr buffer = Query(handle, IOControlCode.IOCTL_DISK_GET_DRIVE_LAYOUT_EX, 48 + 144 * 16);
             if (buffer == IntPtr.Zero)
             {
                 return null;
@@ -180,15 +183,7 @@ namespace DiskUtility.DiskManager
 
         public static VolumeInfo GetNTFSVolumeData(SafeFileHandle handle)
         {
-            VolumeInfo info = new VolumeInfo();
-            int error;
-            IntPtr buffer = Query(handle, IOControlCode.FSCTL_GET_NTFS_VOLUME_DATA, IntPtr.Zero, 0, 96, out error);
-            if (buffer != IntPtr.Zero)
-            {
-                info = (VolumeInfo)Marshal.PtrToStructure(buffer, typeof(VolumeInfo));
-                Marshal.FreeHGlobal(buffer);
-            }
-            return info;
+            return QueryStruct<VolumeInfo>(handle, IOControlCode.FSCTL_GET_NTFS_VOLUME_DATA, 96);
         }
 
         /// <summary>
