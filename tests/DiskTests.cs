@@ -69,14 +69,19 @@ namespace Tests
             Assert.True(volume.OpenVolumeShadow());
 
             int cluster = volume.SizeOfCluster;
+            System.Func<int, bool> used = c => (volume.Bitmap[c / 8] & (1 << (c % 8))) != 0;
             for (int start = 1; start < 8 * 64; start += 3)
             {
                 // Ranges from a middle bit of one byte into the next bytes.
                 int end = (start / 8 + 2) * 8 + 1;
-                bool any = Enumerable.Range(start, end - start).Any(c => (volume.Bitmap[c / 8] & (1 << (c % 8))) != 0);
+                bool any = Enumerable.Range(start, end - start).Any(used);
                 Assert.Equal(any, volume.IsValidArea((long)start * cluster, (uint)((end - start) * cluster)));
             }
             Assert.Contains(true, Enumerable.Range(0, 64).Select(c => volume.IsValidArea((long)c * cluster, (uint)cluster)));
+            // A range that ends partway into a used cluster after a free one, or lies inside it.
+            int first = Enumerable.Range(1, volume.Bitmap.Length * 8 - 1).First(c => used(c) && !used(c - 1));
+            Assert.True(volume.IsValidArea((long)(first - 1) * cluster, (uint)cluster + 1));
+            Assert.True(volume.IsValidArea((long)first * cluster + 1, 1));
 
             volume.Dispose();
             volume.DeleteVolumeShadow();

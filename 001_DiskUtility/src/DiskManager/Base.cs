@@ -23,6 +23,8 @@ namespace DiskUtility.DiskManager
         /// </summary>
         public bool open(string devicePath)
         {
+            // A handle from an earlier open is closed first.
+            Dispose();
             m_handle = DiskControl.OpenHandle(devicePath);
             if (m_handle.IsInvalid)
             {

@@ -154,6 +154,7 @@ namespace DiskUtility.DiskManager
                     }
                     driveLetter = imagePath.Substring(0, 3); //  such as E:\
                 }
+                key.Close();
             }
             return driveLetter;
         }
@@ -216,6 +217,8 @@ namespace DiskUtility.DiskManager
         /// </summary>
         private void InitDiskList()
         {
+            // The disks of an earlier call hold open device handles, closed before they are dropped.
+            m_diskList.ForEach(disk => disk.Dispose());
             m_diskList.Clear();
             List<string> devPathList = DeviceInterfaceUtils.GetDevicePathList(DiskClassGuid);
             foreach (var path in devPathList)

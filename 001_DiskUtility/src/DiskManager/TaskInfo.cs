@@ -91,17 +91,16 @@ namespace DiskUtility.DiskManager
         }
 
         /// <summary>
-        /// Returns true as soon as a cluster in [offset / cluster size, (offset + size) / cluster
-        /// size) is set in the bitmap, and false when all are clear. Example with 4096-byte
-        /// clusters: offset 8192, size 4096 checks cluster 2 only. A range inside one cluster gives
-        /// equal start and end, checks nothing and returns false.
+        /// Returns true as soon as a cluster that the range touches is set in the bitmap, and false
+        /// when all are clear. Example with 4096-byte clusters: offset 8192, size 4096 checks
+        /// cluster 2 only; offset 8192, size 4097 checks clusters 2 and 3.
         /// </summary>
         public bool IsValidArea(Int64 offset, UInt32 size)
         {
             const int bitsInByte = 8; // define how many bits in byte
             Boolean isDirty = false;
             Int64 startClusterIdx = offset / SizeOfCluster;
-            Int64 endClusterIdx = (offset + size) / SizeOfCluster;  // excluding
+            Int64 endClusterIdx = (offset + size + SizeOfCluster - 1) / SizeOfCluster;  // excluding, rounded up
 
             Int64 indexBit = startClusterIdx;
             // part 1
