@@ -1,7 +1,11 @@
 using System.Linq;
+using System.Net;
 using BaiduBCE.Model;
 using DiskUtility.DiskManager;
 using windows_migration_center_agent.CommunicationLayer;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
 using Xunit;
 
 namespace Tests
@@ -47,13 +51,20 @@ namespace Tests
             Assert.Equal(system.partition_info.Take(4).Select(p => p.partition), detail.task.desVolumeInfo[0].partitions.Select(p => p.partition));
             Assert.Null(comm.GetTaskDetail("no-such-task"));
 
-            m_fixture.WriteUserConfig("wrong-sk");
+            MemoryAppender log = new MemoryAppender();
+            BasicConfigurator.Configure(log);
             try
             {
+                m_fixture.WriteUserConfig("wrong-sk");
                 Assert.False(new BceComm().Register(manager).success);
+                // With no service on the port, the refused connection is logged.
+                m_fixture.WriteUserConfig(m_fixture.Settings.sk, 1);
+                Assert.False(new BceComm().Register(manager).success);
+                Assert.Contains(log.GetEvents(), e => e.ExceptionObject is WebException && ((WebException)e.ExceptionObject).Response == null);
             }
             finally
             {
+                LogManager.ResetConfiguration();
                 m_fixture.WriteUserConfig(m_fixture.Settings.sk);
             }
         }

@@ -34,9 +34,9 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(PathManager.GetCurrentPath(), "Log"));
         }
 
-        public void WriteUserConfig(string sk)
+        public void WriteUserConfig(string sk, int port = 0)
         {
-            UserConfig config = new UserConfig { host = "http://127.0.0.1", port = Settings.http_port.ToString(), ak = Settings.ak, sk = sk,
+            UserConfig config = new UserConfig { host = "http://127.0.0.1", port = (port == 0 ? Settings.http_port : port).ToString(), ak = Settings.ak, sk = sk,
                 region = "local", agent_version = "0.1.0", url_version = "v1" };
             File.WriteAllText(Path.Combine(PathManager.GetCurrentPath(), BceConfig.USER_CONFIGURE_FILE_NAME), JsonConvert.SerializeObject(config));
         }

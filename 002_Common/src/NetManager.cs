@@ -35,8 +35,8 @@ namespace Common
                     var strs = Regex.Split(mac.ToString(), @"(?<=\G.{2})(?!$)");
                     string macStr = string.Join(":", strs);
                     var props = i.GetIPProperties();
-                    // SingleOrDefault throws if an adapter has more than one IPv4 unicast address.
-                    var ipv4 = props.UnicastAddresses.SingleOrDefault(c => c.Address.AddressFamily == AddressFamily.InterNetwork);
+                    // An adapter with several IPv4 unicast addresses is listed with its first.
+                    var ipv4 = props.UnicastAddresses.FirstOrDefault(c => c.Address.AddressFamily == AddressFamily.InterNetwork);
                     AdapterInfo info = new AdapterInfo
                     {
                         mac = macStr

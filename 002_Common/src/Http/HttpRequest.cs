@@ -84,18 +84,19 @@ namespace Common.Http
             }
             catch (WebException webException)
             {
-                // The server's error body replaces the message in the log when present. Callers
-                // get an empty string either way, the same as an empty 200 body.
+                // The server's error body replaces the message in the log when present; a failure
+                // with no response, such as a refused connection, logs the message. Callers get
+                // an empty string either way, the same as an empty 200 body.
+                string exceptionMsg = webException.Message;
                 if (webException.Response != null)
                 {
-                    string exceptionMsg = webException.Message;
                     using (var reader = new StreamReader(webException.Response.GetResponseStream()))
                     {
                         exceptionMsg = reader.ReadToEnd();
                     }
                     webException.Response.Close();
-                    LogHelper.ErrorInfo(exceptionMsg, webException);
                 }
+                LogHelper.ErrorInfo(exceptionMsg, webException);
                 return string.Empty;
             }
             catch (Exception e)

@@ -12,11 +12,13 @@ namespace Common.Http
         public static string UrlEncode(string url)
         {
             StringBuilder builder = new StringBuilder();
-            foreach (char _char in url)
+            for (int i = 0; i < url.Length; i++)
             {
-                // Encodes one character at a time. A space becomes "+", which has length 1, so the
-                // raw space is kept.
-                string sEncode = System.Web.HttpUtility.UrlEncode(_char.ToString(), Encoding.UTF8);
+                // Encodes one character at a time, a surrogate pair as one. A space becomes "+",
+                // which has length 1, so the raw space is kept.
+                string _char = url.Substring(i, char.IsSurrogatePair(url, i) ? 2 : 1);
+                i += _char.Length - 1;
+                string sEncode = System.Web.HttpUtility.UrlEncode(_char, Encoding.UTF8);
                 // 将不符合ASCII的信息进行UrlEncode转换
                 if (sEncode.Length > 1)
                 {
