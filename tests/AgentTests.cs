@@ -154,7 +154,7 @@ namespace Tests
             Execute("create", "0=3298534883328");
             Until(() => Text.Contains("创建分区成功！"));
             Assert.Equal(1u, m_cloud.Transfer.Disks[Task.disks[0].volume_id].style);
-            Assert.Equal(new[] { 0L, SourceOffset("System Reserved") + 135266304, SourceOffset("C:\\") + 135266304, SourceOffset("E:\\") + 135266304 },
+            Assert.Equal(new[] { 1L << 20, SourceOffset("System Reserved") + 135266304, SourceOffset("C:\\") + 135266304, SourceOffset("E:\\") + 135266304 },
                 Partitions(0).Select(p => p.offset));
             Assert.Equal(new uint[] { 2, 3, 3, 3 }, Partitions(0).Select(p => p.type));
             Assert.Equal(134217728, Partitions(0)[0].length);

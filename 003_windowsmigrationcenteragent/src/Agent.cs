@@ -283,9 +283,10 @@ namespace windows_migration_center_agent
                         PARTITION_INFORMATION_EX ex;
                         if (disk.partitionStyle == PARTITION_STYLE.PARTITION_STYLE_MBR)
                         {
-                            ex.StartingOffset = 0;
-                            // 134217728 bytes is 128 MiB, placed at the offset given here when an
-                            // MBR source becomes GPT. GPT sources copy their own MSR geometry.
+                            ex.StartingOffset = 1048576L;
+                            // 134217728 bytes is 128 MiB, placed at 1 MiB when an MBR source
+                            // becomes GPT, in the room that UpdateTaskInfo leaves before the moved
+                            // volumes. GPT sources copy their own MSR geometry.
                             ex.PartitionLength = 134217728L;
                         }
                         else
@@ -946,6 +947,7 @@ namespace windows_migration_center_agent
                     strMountedDevices += ";";
                 }
             }
+            mountedKey.Close();
 
             LogHelper.LogInfo(String.Format("mountedDevices {0}", strMountedDevices));
             return strMountedDevices;

@@ -36,6 +36,7 @@ namespace windows_migration_center_agent.CommunicationLayer
             if (ret != Communication.SUCCESS_NET)
             {
                 LogHelper.ErrorInfo("Connect to Transmit Center Failed.");
+                m_Connected = false;
             }
             else
             {
