@@ -4,7 +4,7 @@
 # console takes the commands it lists.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-agent=$root/003_windowsmigrationcenteragent/bin/Debug
+agent=$root/windows_migration_center_agent/bin/Debug
 cloud=$root/stubs/Cloud/bin/Debug
 export AGENT_MACHINE=${AGENT_MACHINE:-$root/stubs/run/machine}
 export PATH="$root/stubs/bin:$PATH" LD_LIBRARY_PATH="$root/stubs/bin" MONO_IOMAP=all
