@@ -118,8 +118,8 @@ namespace windows_migration_center_agent
             m_heartBeat.migration_source_id = result.migration_source_id;
 
             // This is a foreground thread, and its loop ends only on ERROR or SUCCESS.
-            Thread myThread = new Thread(new ParameterizedThreadStart(BceThread));
-            myThread.Start(this);
+            Thread bceThread = new Thread(new ParameterizedThreadStart(BceThread));
+            bceThread.Start(this);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace windows_migration_center_agent
                         continue;
                     }
                     
-                    mountRet = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.CREATE_DEST_PARTITION, diskInfo.destDiskSerialNumber, (UInt64)ex.StartingOffset, (UInt64)ex.PartitionLength, (UInt32)diskInfo.destPartitionStyle, 15, 0, 0, null, out strErrMsg);
+                    mountRet = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.CREATE_DEST_PARTITION, diskInfo.destDiskSerialNumber, (UInt64)ex.StartingOffset, (UInt64)ex.PartitionLength, (UInt32)diskInfo.destPartitionStyle, (UInt32)MBR_PARTITION_TYPE.PARTITION_XINT13_EXTENDED, 0, 0, null, out strErrMsg);
                     if (mountRet)
                     {
                         LogHelper.LogInfo(String.Format("create extended partition on disk {0} at offset {1} with length {2} successfully.", diskInfo.destDiskSerialNumber, ex.StartingOffset, ex.PartitionLength));
@@ -293,7 +293,7 @@ namespace windows_migration_center_agent
                         {
                             disk.GetMSRPartition(out ex);
                         }
-                        mountRet = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.CREATE_DEST_PARTITION, diskInfo.destDiskSerialNumber, (UInt64)ex.StartingOffset, (UInt64)ex.PartitionLength, (UInt32)diskInfo.destPartitionStyle, 2, 0, 0, null, out strErrMsg);
+                        mountRet = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.CREATE_DEST_PARTITION, diskInfo.destDiskSerialNumber, (UInt64)ex.StartingOffset, (UInt64)ex.PartitionLength, (UInt32)diskInfo.destPartitionStyle, (UInt32)GPT_PARTITION_TYPE.PARTITION_MSR, 0, 0, null, out strErrMsg);
                         if (mountRet)
                         {
                             LogHelper.LogInfo(String.Format("create msr partition on disk {0} at offset {1} with length {2} successfully.", diskInfo.destDiskSerialNumber, ex.StartingOffset, ex.PartitionLength));
@@ -342,11 +342,11 @@ namespace windows_migration_center_agent
                     {
                         volumeIsSystem = 1;
                     }
-                    partitionType = 7;
+                    partitionType = (UInt32)MBR_PARTITION_TYPE.PARTITION_IFS;
                 }
                 else if (taskVolumeInfo.destPartitionStyle == PARTITION_STYLE.PARTITION_STYLE_GPT)
                 {
-                    partitionType = 3;
+                    partitionType = (UInt32)GPT_PARTITION_TYPE.PARTITION_DATA;
                 }
                 String strErrMsg;
                 DEST_DISK_EXTENT destExtent = taskVolumeInfo.destVolumeDiskExtents[0];
@@ -619,7 +619,7 @@ namespace windows_migration_center_agent
             // GetOSVersion must return decimal digits, or Convert.ToUInt32 throws.
             UInt32 osVersion = Convert.ToUInt32(strOSVersion);
 
-            Int32 bIsNeedDown = Convert.ToInt32(thisInstance.m_installBcmAgent);
+            Int32 bInstallBcmAgent = Convert.ToInt32(thisInstance.m_installBcmAgent);
             Int32 bSetNTPServer = Convert.ToInt32(thisInstance.m_setNTPServer);
 
             string strMountedDevices = thisInstance.GetMountedDevices();
@@ -631,13 +631,13 @@ namespace windows_migration_center_agent
             // is part of the task.
             if (!string.IsNullOrEmpty(thisInstance.m_diskManager.CloudbaseinitPathName))
             {
-                TaskVolumeInfo extrInfo = thisInstance.GetTaskVolumeByPathName(thisInstance.m_diskManager.CloudbaseinitPathName);
-                if (extrInfo != null)
+                TaskVolumeInfo extraDriverVolumeInfo = thisInstance.GetTaskVolumeByPathName(thisInstance.m_diskManager.CloudbaseinitPathName);
+                if (extraDriverVolumeInfo != null)
                 {
-                    strExtraDriverVolume = extrInfo.destVolumePathName;
+                    strExtraDriverVolume = extraDriverVolumeInfo.destVolumePathName;
                 }
             }
-            ret = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.SYSTEM_CONFIG, strExtraDriverVolume, osVersion, (UInt32)bIsNeedDown, (UInt32)bSetNTPServer, 0, 0, (UInt32)byteBuffer.Length, byteBuffer, out strErrMsg);
+            ret = thisInstance.m_transmitCenterComm.SendCommand(TransmitSubCommand.SYSTEM_CONFIG, strExtraDriverVolume, osVersion, (UInt32)bInstallBcmAgent, (UInt32)bSetNTPServer, 0, 0, (UInt32)byteBuffer.Length, byteBuffer, out strErrMsg);
 
             if (ret)
             {
@@ -672,14 +672,7 @@ namespace windows_migration_center_agent
                 if (ret) break;
                 Thread.Sleep(3000);
             }
-            if (m_transmitCenterComm.IsConnected())
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return m_transmitCenterComm.IsConnected();
         }
 
         /// <summary>
@@ -962,9 +955,9 @@ namespace windows_migration_center_agent
         {
             if (value.Length == 12)
             {
-                UInt32 uiOffset = BitConverter.ToUInt32(value, 0);
+                UInt32 diskSignature = BitConverter.ToUInt32(value, 0);
 
-                Disk disk = m_diskManager.GetDiskBySignature(uiOffset);
+                Disk disk = m_diskManager.GetDiskBySignature(diskSignature);
                 if (disk != null)
                 {
                     Int64 partitionOffset = BitConverter.ToInt64(value, 4);
@@ -986,11 +979,9 @@ namespace windows_migration_center_agent
                 
                 if (!string.IsNullOrEmpty(strValue)&& strValue.StartsWith("DMIO:ID:"))
                 {
-                    Guid volumeGuid;
                     // Guid(byte[]) needs exactly 16 bytes: 24 minus the 8-byte prefix.
-                    volumeGuid = new Guid(value.Skip(8).ToArray());
-                    String volumePathName;
-                    volumePathName = "\\\\?\\Volume{" + volumeGuid.ToString() + "}\\";
+                    Guid volumeGuid = new Guid(value.Skip(8).ToArray());
+                    String volumePathName = "\\\\?\\Volume{" + volumeGuid.ToString() + "}\\";
 
                     TaskVolumeInfo modifyVolumeInfo = GetTaskVolumeByPathName(volumePathName);
                     if (modifyVolumeInfo != null)
@@ -1048,13 +1039,13 @@ namespace windows_migration_center_agent
                 if (disk != null)
                 {
                     diskInfo.destPartitionStyle = disk.partitionStyle;
-                    bool isDgpt = false;
+                    bool isMbrToGpt = false;
                     // An MBR source disk whose destination is larger than 2 TiB (2199023255552 = 2
                     // x 1024^4 bytes) is planned as GPT. This is because MBR with 512-byte sectors
                     // cannot address past 2 TiB.
                     if (disk.partitionStyle == PARTITION_STYLE.PARTITION_STYLE_MBR && diskInfo.destDiskSize > 2199023255552L)
                     {
-                        isDgpt = true;
+                        isMbrToGpt = true;
                         LogHelper.ErrorInfo(string.Format("change the disk {0} to GPT.", diskInfo.sourceDiskNumber));
                         diskInfo.destPartitionStyle = PARTITION_STYLE.PARTITION_STYLE_GPT;
                     }
@@ -1088,7 +1079,7 @@ namespace windows_migration_center_agent
                             volumeInfo.destPartitionStyle = diskInfo.destPartitionStyle;
                             DEST_DISK_EXTENT destDiskExtent = new DEST_DISK_EXTENT();
                             destDiskExtent.destDiskSerialNumber = diskInfo.destDiskSerialNumber;
-                            if (isDgpt)
+                            if (isMbrToGpt)
                             {
                                 // Volumes of a disk promoted to GPT move 135266304 bytes (129 MiB
                                 // = 134217728 + 1048576) further in than on the source.
@@ -1126,7 +1117,7 @@ namespace windows_migration_center_agent
                             volumeInfo.destVolumeDiskExtents.Add(destDiskExtent);
                         }
                         // Only the first extent is counted. This matches MountThread, which
-                        // creates single-extent volumes only, and ComputeProcess, which sums first
+                        // creates single-extent volumes only, and ComputeProgress, which sums first
                         // extents.
                         m_totalSize += volumeInfo.destVolumeDiskExtents[0].destExtentLength;
                         m_taskVolumeInfoList.Add(volumeInfo);
@@ -1165,7 +1156,7 @@ namespace windows_migration_center_agent
                     break;
                 case SyncStepState.RUNNING:
                     LogHelper.DebugInfo("Sync RUNNING.");
-                    subTask.progress = ComputeProcess();
+                    subTask.progress = ComputeProgress();
                     break;
                 case SyncStepState.ERR:
                     // A different task id means the console started a new task while this one was
@@ -1324,7 +1315,7 @@ namespace windows_migration_center_agent
         /// by m_totalSize and rounded to 2 places. With 40 and 60 GiB volumes and 15 GiB done on
         /// the second, the result is (40 + 15) / 100 = 0.55.
         /// </summary>
-        private Double ComputeProcess()
+        private Double ComputeProgress()
         {
             if (String.IsNullOrEmpty(m_stateManager.SourceVolume))
             {

@@ -77,7 +77,7 @@ namespace windows_migration_center_agent.CommunicationLayer
             registerInfo.target_image_info.os_version =  SystemManager.GetOSVersionStr(osVersion);
             registerInfo.target_image_info.os_name = "Windows Server";
             // Both branches report an x86_64 architecture; only the bit width differs.
-            registerInfo.target_image_info.os_arch = (diskManager.isX64 == true? "x86_64 (64bit)" : "x86_64 (32bit)");
+            registerInfo.target_image_info.os_arch = (diskManager.isX64 ? "x86_64 (64bit)" : "x86_64 (32bit)");
             registerInfo.os_info = registerInfo.target_image_info.os_name + " " + registerInfo.target_image_info.os_version;
 
             registerInfo.image_family = "bcc#Windows Server#2022#AMD64";
@@ -131,7 +131,7 @@ namespace windows_migration_center_agent.CommunicationLayer
                         {
                             // Extents belonging to other disks are skipped, so each disk lists
                             // only its own parts.
-                            if ((long)(ulong)extent.DiskNumber == disk.diskNumber)
+                            if (extent.DiskNumber == disk.diskNumber)
                             {
                                 PartitionInfo part_info = new PartitionInfo();
                                 part_info.partition = volume.VolumePathName;
@@ -189,7 +189,7 @@ namespace windows_migration_center_agent.CommunicationLayer
 
                     // Partitions are listed in on-disk order, sorted by starting offset, whatever
                     // order the volume list was in.
-                    partitions = partitions.OrderBy(o => o.part_offset).ToList<PartitionInfo>();
+                    partitions = partitions.OrderBy(o => o.part_offset).ToList();
 
                     //Reorg the order of Partition
                     diskInfo.partition_info.AddRange(partitions);

@@ -115,8 +115,7 @@ namespace windows_migration_center_agent.CommunicationLayer
                 return false;
             }
 
-            Common.TransmitCenter.SendDataCmdItem item;
-            item = new Common.TransmitCenter.SendDataCmdItem();
+            SendDataCmdItem item = new SendDataCmdItem();
 
             item.cmd = (byte)TransmitCommand.DataCopy;
             item.sub_cmd = (byte)subCmd;
@@ -169,11 +168,11 @@ namespace windows_migration_center_agent.CommunicationLayer
                         string.Format("Receive data from transmit center failed, error={0}, retry it.", Marshal.GetLastWin32Error())
                         ); 
 
-                     Thread.Sleep(1 *1000);
+                     Thread.Sleep(1000);
                 }
                 else
                 {
-                    LogHelper.DebugInfo(string.Format("Receive data from transmit center succeed"));
+                    LogHelper.DebugInfo("Receive data from transmit center succeed");
                     break;
                 }
             }
@@ -197,12 +196,12 @@ namespace windows_migration_center_agent.CommunicationLayer
 
              int iPacketSize = 512;
              IntPtr pBuffer = Marshal.AllocHGlobal(iPacketSize);
-             int iRecv = Communication.ClientRecivePacket(pBuffer, (uint)(iPacketSize));
+             int iRecv = Communication.ClientRecivePacket(pBuffer, (uint)iPacketSize);
 
              // Any return other than -1 is taken as a reply and parsed, whatever its length.
              if (iRecv != -1)
              {
-                 Common.TransmitCenter.SendDataCmdItem item = (Common.TransmitCenter.SendDataCmdItem)(Marshal.PtrToStructure(pBuffer, typeof(Common.TransmitCenter.SendDataCmdItem)));
+                 SendDataCmdItem item = (SendDataCmdItem)Marshal.PtrToStructure(pBuffer, typeof(SendDataCmdItem));
 
                  if (item.cmd == (byte)TransmitCommand.DataCopy && item.sub_cmd ==(byte)TransmitSubCommand.None)
                  {
@@ -220,7 +219,7 @@ namespace windows_migration_center_agent.CommunicationLayer
              }
              else
              {
-                 LogHelper.ErrorInfo(string.Format("Receive data from transmit center failed, ret is -1, reconnet it."));
+                 LogHelper.ErrorInfo("Receive data from transmit center failed, ret is -1, reconnet it.");
 
                  //The server may reboot or cloase connection, so we try reconnet it.
                  for (int i = 0; i < 50; i++)
@@ -228,9 +227,9 @@ namespace windows_migration_center_agent.CommunicationLayer
                      // Reconnects up to 50 times, 3 seconds apart; this still returns false, so
                      // the caller's loop resends the packet.
                      CloseComm();
-                     bool iRet = OpenComm(m_ip);
+                     bool reconnected = OpenComm(m_ip);
 
-                     if (iRet)
+                     if (reconnected)
                          break;
                      else
                          Thread.Sleep(3 * 1000);

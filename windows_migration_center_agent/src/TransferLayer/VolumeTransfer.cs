@@ -83,14 +83,14 @@ namespace windows_migration_center_agent.TransferLayer
 
                             if (!result)
                             {
-                                LogHelper.ErrorInfo(string.Format("Copy volume Failed."));
+                                LogHelper.ErrorInfo("Copy volume Failed.");
                                 ret = false;
                             }
                             else
                             {
                                 // The shadow is kept when the task was paused or the log is at
                                 // debug level; a stopped task still deletes it.
-                                if (m_stateManager.TaskCurrentStatus != Common.State.TaskStatus.PAUSE
+                                if (m_stateManager.TaskCurrentStatus != TaskStatus.PAUSE
                                    && !LogHelper.IsDebugLevel())
                                 {
                                     //Delete the shadow of volume only in the case of Migrate task is in progress or not debug mode(debug mode means current transfer is mock for pin or bitmap collect)
@@ -156,8 +156,8 @@ namespace windows_migration_center_agent.TransferLayer
             {
                  // Cancel and stop are only checked between chunks; a chunk already being sent
                  // finishes first.
-                 if (m_stateManager.TaskCurrentStatus == Common.State.TaskStatus.PAUSE
-                     || m_stateManager.TaskCurrentStatus == Common.State.TaskStatus.Stopped)
+                 if (m_stateManager.TaskCurrentStatus == TaskStatus.PAUSE
+                     || m_stateManager.TaskCurrentStatus == TaskStatus.Stopped)
                  {
                      break;
                  }
@@ -189,18 +189,18 @@ namespace windows_migration_center_agent.TransferLayer
                     string.Format("Volume copy at offset={0},sizeToRead={1}", offset, sizeToRead)
                     );
 
-                uint rsizeReaded = 0;
-                bool result = m_volume.Read(readData, sizeToRead, out rsizeReaded);
+                uint sizeRead = 0;
+                bool result = m_volume.Read(readData, sizeToRead, out sizeRead);
 
                 if (result)
                 {
                     // A short read counts as a failure; the copy stops instead of sending partial
                     // data.
-                    if (sizeToRead != rsizeReaded)
+                    if (sizeToRead != sizeRead)
                     {
                         LogHelper.ErrorInfo(
                             string.Format("Volume Read size is not correct, error={0}, sizeToRead = {1}, sizeReaded = {2}",
-                                            Marshal.GetLastWin32Error(), sizeToRead, rsizeReaded)
+                                            Marshal.GetLastWin32Error(), sizeToRead, sizeRead)
                                            );
                         ret = false;
                         break;
@@ -208,7 +208,7 @@ namespace windows_migration_center_agent.TransferLayer
 
                     string subCmdResult = string.Empty;
                     result = m_transmitCenter.SendCommand(TransmitSubCommand.VolumeData, m_destVolumePathName, 
-                        (ulong)destOffset, 0, 0, 0, 0, rsizeReaded, readData, out subCmdResult);
+                        (ulong)destOffset, 0, 0, 0, 0, sizeRead, readData, out subCmdResult);
                     if (!result)
                     {
                         LogHelper.ErrorInfo(
@@ -219,9 +219,9 @@ namespace windows_migration_center_agent.TransferLayer
                         break;
                     }
 
-                    destOffset += rsizeReaded;
-                    offset += rsizeReaded;
-                    totalSize -= rsizeReaded;
+                    destOffset += sizeRead;
+                    offset += sizeRead;
+                    totalSize -= sizeRead;
 
                 }
                 else
