@@ -3,19 +3,15 @@ using System.Text;
 
 namespace Common
 {
-    /// <summary>
-    /// Despite the method name, this computes an HMAC-SHA256 keyed with the secret. It is a one-way
-    /// digest, not encryption.
-    /// </summary>
     public class HMACManager
     {
         /// <summary>
-        /// Encrypt the string using SHA-256.
+        /// HMAC-SHA256 of the message, keyed with the secret: a one-way digest, not encryption.
         /// </summary>
-        /// <param name="message">Message to be encrypted.</param>
-        /// <param name="secret">Key to be used during encryption.</param>
-        /// <returns>Encryped string using SHA-256.</returns>
-        public static string EncryptSha256(string message, string secret)
+        /// <param name="message">Message to be signed.</param>
+        /// <param name="secret">Key of the HMAC.</param>
+        /// <returns>The digest as lowercase hex.</returns>
+        public static string HmacSha256(string message, string secret)
         {
             UTF8Encoding encoding = new UTF8Encoding();
             // Both key and message are taken as UTF-8 bytes.

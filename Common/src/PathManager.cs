@@ -32,12 +32,10 @@ namespace Common
         }
 
         /// <summary>
-        /// Get Windows OS path.
+        /// Get the Program Files path.
         /// </summary>
-        public static string GetSystemPath()
+        public static string GetProgramFilesPath()
         {
-            // Returns the Program Files folder, not the Windows directory, whatever the method
-            // name says.
             return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         }
     }

@@ -55,20 +55,20 @@ namespace Common
         /// </summary>
         public static string GetOSVersion()
         {
-            string osVersonStr = string.Empty;
+            string osVersionStr = string.Empty;
             using (var c = new ManagementClass("Win32_OperatingSystem"))
             {
                 ManagementObjectCollection moc = c.GetInstances();
                 foreach (ManagementObject mo in moc)
                 {
-                    osVersonStr = mo.Properties["Caption"].Value as string;
+                    osVersionStr = mo.Properties["Caption"].Value as string;
                     // Microsoft Windows Server 2016 Technical Preview 4
-                    osVersonStr = ParseOSVersion(osVersonStr);
+                    osVersionStr = ParseOSVersion(osVersionStr);
                     // Only the first operating system instance is read.
                     break;
                 }
             }
-            return osVersonStr;
+            return osVersionStr;
         }
 
         public static string GetOSVersionStr(string version)
@@ -110,7 +110,7 @@ namespace Common
             {
                 // Keeps ASCII digits only. "Microsoft Windows Server 2012 R2 Standard" gives
                 // "20122", and the caption example above gives "20164".
-                if (c > '/' && c < ':')
+                if (c >= '0' && c <= '9')
                 {
                     osVersion += c;
                 }

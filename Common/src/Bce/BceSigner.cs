@@ -25,7 +25,7 @@ namespace BaiduBCE.Utils
         public static string Sign(string method, string uri, string host, string bceDate, string ak, string sk)
         {
             string prefix = string.Format("{0}/{1}/{2}/{3}", AUTH_VERSION, ak, bceDate, EXPIRATION_SECONDS);
-            string signingKey = HMACManager.EncryptSha256(prefix, sk);
+            string signingKey = HMACManager.HmacSha256(prefix, sk);
 
             string[] pathAndQuery = uri.Split(new char[] { '?' }, 2);
             string path = HttpUtility.UrlEncode(pathAndQuery[0]).Replace("%2F", "/");
@@ -35,7 +35,7 @@ namespace BaiduBCE.Utils
             string canonicalRequest = string.Join("\n", method, path, query,
                 "host:" + HttpUtility.UrlEncode(host), "x-bce-date:" + HttpUtility.UrlEncode(bceDate));
 
-            return string.Join("/", prefix, SIGNED_HEADERS, HMACManager.EncryptSha256(canonicalRequest, signingKey));
+            return string.Join("/", prefix, SIGNED_HEADERS, HMACManager.HmacSha256(canonicalRequest, signingKey));
         }
     }
 }

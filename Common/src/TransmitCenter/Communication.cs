@@ -11,10 +11,7 @@ namespace Common.TransmitCenter
     /// </summary>
     public class Communication
     {
-        /// <summary>
-        /// Nothing assigns this field, so it always stays 0.
-        /// </summary>
-        public static readonly int SUCCESS_NET;
+        public const int SUCCESS_NET = 0;
 
         /// <summary>
         /// SetLastError lets callers read the native error with Marshal.GetLastWin32Error. CharSet
