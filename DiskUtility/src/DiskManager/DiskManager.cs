@@ -77,55 +77,46 @@ namespace DiskUtility.DiskManager
         public List<Disk> diskList
         {
             get { return m_diskList; }
-            private set { }
         }
 
         public List<Volume> volumeList
         {
             get { return m_volumeList; }
-            private set { }
         }
 
         public int sysDiskNum
         {
             get { return m_sysDiskNum; }
-            private set { }
         }
 
         public bool biosLegacy
         {
             get { return m_biosLegacy; }
-            private set { }
         }
 
         public bool isX64
         {
             get { return m_isX64; }
-            private set { }
         }
 
         public string SystemVolumePathName
         {
             get { return m_systemVolumePathName; }
-            private set { }
         }
 
         public string BootVolumePathName
         {
             get { return m_bootVolumePathName; }
-            private set { }
         }
 
         public bool GenerateSystemVolume
         {
             get { return m_generateSystemVolume; }
-            private set { }
         }
 
         public string CloudbaseinitPathName
         {
             get { return m_cloudbaseinitPathName; }
-            private set { }
         }
 #endregion
 

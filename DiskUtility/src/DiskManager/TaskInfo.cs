@@ -145,7 +145,6 @@ namespace DiskUtility.DiskManager
         public string VolumePathName
         {
             get { return m_volumePathName; }
-            private set { }
         }
 
         public string VolumeFriendlyName
@@ -157,7 +156,6 @@ namespace DiskUtility.DiskManager
         public string FileSystemName
         {
             get { return m_fileSystemName; }
-            private set {}
         }
 
         public string ShadowName
@@ -175,68 +173,57 @@ namespace DiskUtility.DiskManager
         public VOLUME_DISK_EXTENTS VolumeDiskExtents
         {
             get { return m_volumeDiskExtents; }
-            private set {}
         }
 
 
         public Int64 Clusters
         {
             get { return m_volumeInfo.TotalClusters; }
-            private set { }
         }
 
         public Int64 FreeClusters
         {
             get { return m_volumeInfo.FreeClusters; }
-            private set { }
         }
 
         public Int64 Sectors
         {
             get { return m_volumeInfo.NumberSectors; }
-            private set { }
         }
 
         public int SizeOfCluster
         {
             get { return m_volumeInfo.BytesPerCluster; }
-            private set { }
         }
 
         public int SizeOfSector
         {
             get { return m_volumeInfo.BytesPerSector; }
-            private set { }
         }
 
         public Int64 MftStartLCN
         {
             get { return m_volumeInfo.MftStartLcn; }
-            private set { }
         }
 
         public Int64 MftValidDataLength
         {
             get { return m_volumeInfo.MftValidDataLength; }
-            private set { }
         }
 
         public Int64 MftZoneStart
         {
             get { return m_volumeInfo.MftZoneStart; }
-            private set { }
         }
 
         public Int64 MftZoneEnd
         {
             get { return m_volumeInfo.MftZoneEnd; }
-            private set { }
         }
 
         public Byte[] Bitmap
         {
             get { return m_bitmapArray; }
-            private set { }
         }
 #endregion
 
@@ -267,8 +254,8 @@ namespace DiskUtility.DiskManager
             {
                 using (System.IO.StreamReader standardOutput = process.StandardOutput)
                 {
-                    string result1 = standardOutput.ReadToEnd();
-                    result = Parse(result1);
+                    string output = standardOutput.ReadToEnd();
+                    result = Parse(output);
                 }
             }
             return result;
