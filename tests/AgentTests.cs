@@ -139,7 +139,7 @@ namespace Tests
             Execute("create");
             Until(() => Text.Contains("创建分区成功！"));
             PARTITION_INFORMATION_EX extended;
-            Disks.GetDiskByNumber(0).GetExtendedParition(out extended);
+            Disks.GetDiskByNumber(0).GetExtendedPartition(out extended);
             Assert.Equal(new[] { extended.StartingOffset, SourceOffset("System Reserved"), SourceOffset("C:\\"), SourceOffset("E:\\") },
                 Partitions(0).Select(p => p.offset));
             Assert.Equal(new uint[] { 15, 7, 7, 7 }, Partitions(0).Select(p => p.type));

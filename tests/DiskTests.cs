@@ -26,9 +26,9 @@ namespace Tests
             Assert.Equal(1048576, system.VolumeDiskExtents.Extents[0].StartingOffset);
             Assert.False(manager.GenerateSystemVolume);
             PARTITION_INFORMATION_EX extended;
-            Assert.True(manager.diskList[0].GetExtendedParition(out extended));
+            Assert.True(manager.diskList[0].GetExtendedPartition(out extended));
             Assert.Equal(59768832, extended.StartingOffset);
-            Assert.False(manager.diskList[1].GetExtendedParition(out extended));
+            Assert.False(manager.diskList[1].GetExtendedPartition(out extended));
             Assert.Equal(0, extended.PartitionLength);
         }
 

@@ -255,7 +255,7 @@ namespace windows_migration_center_agent
                     }
                     else
                     {
-                        disk.GetExtendedParition(out ex);
+                        disk.GetExtendedPartition(out ex);
                     }
                     // A length of 0 means the source has no extended partition, so none is
                     // created.

@@ -69,7 +69,7 @@ namespace DiskUtility.DiskManager
             return Find(p => partitionStyle == PARTITION_STYLE.PARTITION_STYLE_GPT && p.Gpt.PartitionType == MSR_PARTITION_GUID, out info);
         }
 
-        public bool GetExtendedParition(out PARTITION_INFORMATION_EX info)
+        public bool GetExtendedPartition(out PARTITION_INFORMATION_EX info)
         {
             return Find(p => partitionStyle == PARTITION_STYLE.PARTITION_STYLE_MBR
                 && (p.Mbr.PartitionType == PARTITION_EXTENDED || p.Mbr.PartitionType == (byte)MBR_PARTITION_TYPE.PARTITION_XINT13_EXTENDED), out info);

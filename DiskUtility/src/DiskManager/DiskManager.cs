@@ -159,8 +159,8 @@ namespace DiskUtility.DiskManager
 
             m_volumeList.Clear();
             StringBuilder sb = new StringBuilder(MaxPath);
-            SafeFileHandle ftVolHandle = Api.FindFirstVolume(sb, MaxPath);
-            if (ftVolHandle.IsInvalid)
+            SafeFileHandle findVolumeHandle = Api.FindFirstVolume(sb, MaxPath);
+            if (findVolumeHandle.IsInvalid)
             {
                 LogHelper.ErrorInfo(string.Format("FindFirstVolume failed with error code {0}", Marshal.GetLastWin32Error()));
                 return false;
@@ -196,8 +196,8 @@ namespace DiskUtility.DiskManager
                 Volume volume = new Volume(volumeGuidName, volumeFriendlyName, fileSystemName, extents);
                 m_volumeList.Add(volume);
             }
-            while (Api.FindNextVolume(ftVolHandle, sb, MaxPath));
-            Api.FindVolumeClose(ftVolHandle);
+            while (Api.FindNextVolume(findVolumeHandle, sb, MaxPath));
+            Api.FindVolumeClose(findVolumeHandle);
 
             return true;
         }
@@ -387,10 +387,10 @@ namespace DiskUtility.DiskManager
                     if (m_systemVolumePathName != m_bootVolumePathName)
                     {
                         UpdateVolumeFriendlyName(m_systemVolumePathName, "System Reserved");
-                        Volume bsDefault = GetVolume(m_systemVolumePathName);
+                        Volume systemVolume = GetVolume(m_systemVolumePathName);
                         // On MBR, only a separate FAT32 system partition sets
                         // GenerateSystemVolume.
-                        if (bsDefault != null && bsDefault.FileSystemName == "FAT32")
+                        if (systemVolume != null && systemVolume.FileSystemName == "FAT32")
                         {
                             m_generateSystemVolume = true;                         
                         }
